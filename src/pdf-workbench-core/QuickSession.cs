@@ -253,7 +253,12 @@ namespace PdfWorkbench
             Dictionary<string, object> snapshot = ScanStyles.Normalize(CloneMap(args ?? new Dictionary<string, object>()));
             // The points are copied before the Task detaches; the live request may continue changing settings.
             double[][] points = corners == null ? null : corners.Select(point => point.ToArray()).ToArray();
-            return Task.Run(() => RunScanHelper(input, points, snapshot, null, null, detect, 1600, new JobContext(progress, null, cancellation, root, workerEngineRoot)));
+            return Task.Run(() =>
+            {
+                JobContext context = new JobContext(progress, null, cancellation, root, workerEngineRoot);
+                // Detect writes the source preview and render the effect, each into the job's folder for the window to load.
+                return RunScanHelper(input, points, snapshot, detect ? null : Path.Combine(context.TempDirectory, "scan-effect.jpg"), detect ? Path.Combine(context.TempDirectory, "scan-source.jpg") : null, detect, 1600, context);
+            });
         }
 
         private ScanPreviewResult RunScanHelper(string input, double[][] corners, IDictionary<string, object> args, string output, string original, bool detect, int maxEdge, JobContext context)
