@@ -25,6 +25,7 @@ namespace PdfWorkbench
         private void OnChanged(object sender, FileSystemEventArgs e)
         {
             Dictionary<string, object> values;
+            if (!File.Exists(Path.Combine(session.DataRoot, "settings.json"))) return;  // moved aside by a replace in progress
             try
             {
                 session.ReloadSettingsAfterSync();

@@ -12,7 +12,7 @@ namespace PdfWorkbench.Tests
         static readonly string[] AiFiles = { "Microsoft.ML.OnnxRuntime.dll", "onnxruntime.dll", "onnxruntime_providers_shared.dll", "models/lc100.onnx", "msvcp140.dll", "msvcp140_1.dll", "vcruntime140.dll", "vcruntime140_1.dll" };
 
         [Fact]
-        public void InstallsSetsLocalRemovesAndFetchesTheAiArchive()
+        public async Task InstallsSetsLocalRemovesAndFetchesTheAiArchive()
         {
             string pack = Path.Combine(Root, "pack"), share = Path.Combine(Root, "share"), data = Path.Combine(Root, "data");
             foreach (string name in AiFiles) { Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(pack, name))); File.WriteAllText(Path.Combine(pack, name), name); }
@@ -49,7 +49,7 @@ namespace PdfWorkbench.Tests
                     context.Response.Close();
                 });
                 Assert.Equal(Path.Combine(data, "scan-ai"), ScanAiResources.Ensure(data, "http://127.0.0.1:48123/deps", CancellationToken.None, null));
-                serve.Wait();
+                await serve;
             }
             Assert.Equal("models/lc100.onnx", File.ReadAllText(Path.Combine(data, "scan-ai", "models", "lc100.onnx")));
         }

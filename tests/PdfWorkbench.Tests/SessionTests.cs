@@ -66,15 +66,14 @@ namespace PdfWorkbench.Tests
                 Assert.True(session.CompleteLikeInitialization(like));
                 Assert.True(session.LikeAvailable);
                 Assert.False(session.LikeInitializationFailed);
-                session.PersistMergedLikeHidden();
-                Assert.Contains("\"likeHidden\":true", File.ReadAllText(Path.Combine(data, "settings.json")));
-                Assert.Contains("\"custom\":1", File.ReadAllText(Path.Combine(data, "settings.json")));
 
                 TaskCompletionSource<Dictionary<string, object>> changed = new TaskCompletionSource<Dictionary<string, object>>();
-                session.SettingsSync.Changed += values => { if (Equals(values["accent"], "red")) changed.TrySetResult(values); };
-                File.WriteAllText(Path.Combine(data, "other.json"), "{\"accent\":\"red\"}");
-                File.Copy(Path.Combine(data, "other.json"), Path.Combine(data, "settings.json"), true);
+                session.SettingsSync.Changed += values => changed.TrySetResult(values);
+                using (QuickSession other = new QuickSession(data, null)) other.PersistMergedLikeHidden();
                 Assert.Same(changed.Task, await Task.WhenAny(changed.Task, Task.Delay(10000)));
+                Dictionary<string, object> synced = await changed.Task;
+                Assert.Equal(true, synced["likeHidden"]);
+                Assert.Equal(1, synced["custom"]);
 
                 Assert.Equal("", (await session.LoadMarkdownDraftAsync(CancellationToken.None)).Text);
                 await session.SaveMarkdownDraftAsync(new QuickMarkdownDraftRecord { Text = "# 草稿" }, CancellationToken.None);
