@@ -39,6 +39,9 @@ namespace PdfWorkbench
             Dictionary<string, object> args = CloneMap(arguments ?? new Dictionary<string, object>());
             Dictionary<string, object> settings = SnapshotSettings();
             args["workbenchOutputScope"] = scope;
+            // A picture saved under the name the user chose is written in that name's format.
+            string saveFormat = Path.GetExtension(StringValue(args, "outputSaveFile", "")).TrimStart('.').ToLowerInvariant();
+            if (operation == "scanEnhanceImage" && (saveFormat == "png" || saveFormat == "jpg")) args["format"] = saveFormat;
             OutputExecutionPolicy policy = ApplyExecutionOutputPolicy(operation, args, settings, scope);
             return Task.Run(() => ExecuteOperation(operation, args, scope, policy, progress, cancellation));
         }

@@ -85,6 +85,8 @@ namespace PdfWorkbench.Tests
                 Assert.Equal(new[] { Path.Combine(output, "a_扫描增强.png"), Path.Combine(output, "b_扫描增强.png") }, images.Outputs);
                 QuickResult again = await session.ExecuteOperationAsync("scanEnhanceImage", args, new[] { first }, null, CancellationToken.None);
                 Assert.Equal(Path.Combine(output, "a_扫描增强 (2).png"), again.Outputs.Single());
+                QuickResult chosen = await session.ExecuteOperationAsync("scanEnhanceImage", Args("outputSaveFile", Path.Combine(output, "chosen.png"), "scanCornersByPath", args["scanCornersByPath"]), new[] { first }, null, CancellationToken.None);
+                Assert.Equal(0x89, File.ReadAllBytes(chosen.Outputs.Single())[0]);  // PNG, as the chosen name says
 
                 args["paper"] = "A4";
                 QuickResult a4 = await session.ExecuteOperationAsync("scanEnhancePdf", args, inputs, null, CancellationToken.None);
