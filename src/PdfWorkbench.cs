@@ -182,7 +182,7 @@ namespace PdfWorkbench {
       string saveFile = null;
       var directory = "";
       var baseName = ScanStyles.String(scanArguments, "pdfBaseName", "");
-      if (baseName.Length == 0 && scanPages.Count > 0) baseName = Path.GetFileNameWithoutExtension(Cleaned(scanPages[scanPaths[0]].Name));
+      if (baseName.Length == 0 && scanPages.Count > 0) baseName = Path.GetFileNameWithoutExtension(Cleaned(Path.GetFileName(scanPaths[0])));
       if (baseName.Length == 0) baseName = "增强图片";
       if (scanPaths.Count == 1) {
         CancelScanRender();
@@ -196,7 +196,7 @@ namespace PdfWorkbench {
         try {
           directory = picker.SelectedPath;
           for (var i = 0; i < scanPaths.Count; i++) {
-            var source = Path.Combine(directory, Cleaned(scanPages[scanPaths[i]].Name)); if (File.Exists(source)) continue;
+            var source = Path.Combine(directory, Cleaned(Path.GetFileName(scanPaths[i]))); if (File.Exists(source)) continue;
             using (var input = new FileStream(QuickSession.ScanIoPath(scanPaths[i]), FileMode.Open, FileAccess.Read, FileShare.Read))
             using (var output = new FileStream(QuickSession.ScanIoPath(source), FileMode.CreateNew, FileAccess.Write, FileShare.None)) input.CopyTo(output);
           }
