@@ -230,7 +230,7 @@ namespace PdfWorkbench {
       if (scanCorrectionActive && scanOperation != null && scanArguments != null) {
         ParameterDraft draft; if (!drafts.TryGetValue(DraftKey(scanOperation), out draft)) draft = new ParameterDraft();
         foreach (var item in StablePresetArguments(scanOperation.Key, scanArguments)) draft.Values[item.Key] = item.Value;
-        object Old; if (scanArguments.TryGetValue(WorkbenchOutputKey, out Old)) draft.Values[WorkbenchOutputKey] = Old;
+        object workbenchOutput; if (scanArguments.TryGetValue(WorkbenchOutputKey, out workbenchOutput)) draft.Values[WorkbenchOutputKey] = workbenchOutput;
         drafts[DraftKey(scanOperation)] = draft;
       }
       scanCorrectionActive = false; CancelScanLoad(); CancelScanRender(); scanLoading = false; scanPages.Clear(); scanPaths.Clear(); scanCurrentPath = null; scanArguments = null; scanOperation = null;
@@ -239,7 +239,7 @@ namespace PdfWorkbench {
       previewEffectMode = false;
     }
     private bool IsScanPreviewToolElement(DependencyObject source) {
-      for (var current = source as DependencyObject; current != null; current = VisualTreeHelper.GetParent(current)) {
+      for (var current = source; current != null; current = VisualTreeHelper.GetParent(current)) {
         if (object.ReferenceEquals(current, scanTools)) return true;
         if (object.ReferenceEquals(current, previewBorder)) break;
       }
