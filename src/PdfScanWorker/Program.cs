@@ -32,21 +32,21 @@ static partial class Program
         catch (Exception) { return 1; }
     }
 
-    static string S(string key, string fallback) => request.TryGetValue(key, out object v) && v != null ? Convert.ToString(v, CultureInfo.InvariantCulture) : fallback;
-    static double N(string key, double fallback) => request.TryGetValue(key, out object v) && v != null ? Convert.ToDouble(v, CultureInfo.InvariantCulture) : fallback;
-    static double[][] Json(Point2f[] q) => q?.Select(p => new[] { Math.Round((double)p.X, 6), Math.Round((double)p.Y, 6) }).ToArray();
+    static string RequestString(string key, string fallback) => request.TryGetValue(key, out object v) && v != null ? Convert.ToString(v, CultureInfo.InvariantCulture) : fallback;
+    static double RequestNumber(string key, double fallback) => request.TryGetValue(key, out object v) && v != null ? Convert.ToDouble(v, CultureInfo.InvariantCulture) : fallback;
+    static double[][] Json(Point2f[] q) => q?.Select(p => new[] { Math.Round(p.X, 6), Math.Round(p.Y, 6) }).ToArray();
     static Mat Small(Mat img, double edge, out double f) { f = Math.Min(1, edge / Math.Max(img.Width, img.Height)); return img.Resize(new Size(), f, f, InterpolationFlags.Area); }
 
     static void Run(Dictionary<string, object> response)
     {
-        string operation = S("operation", ""), target = S(operation == "detect" ? "sourcePreview" : "output", "");
+        string operation = RequestString("operation", ""), target = RequestString(operation == "detect" ? "sourcePreview" : "output", "");
         if (operation != "detect" && operation != "render" || target.Length == 0) throw new InvalidDataException("扫描请求无效。");
         Mat src;
-        try { src = Cv2.ImDecode(File.ReadAllBytes(S("input", "")), ImreadModes.Color); }
+        try { src = Cv2.ImDecode(File.ReadAllBytes(RequestString("input", "")), ImreadModes.Color); }
         catch (Exception) { src = null; }
         if (src == null || src.Empty()) throw new InvalidDataException("无法读取图片。");
         response["width"] = src.Width; response["height"] = src.Height;
-        int maxEdge = (int)N("maxEdge", 0);
+        int maxEdge = (int)RequestNumber("maxEdge", 0);
         Point2f[] quad = null;
         if (request.TryGetValue("corners", out object raw) && raw is IEnumerable list)
         {
@@ -63,10 +63,10 @@ static partial class Program
 
     static Point2f[] Detect(Mat src, Dictionary<string, object> response)
     {
-        string mode = S("detectMode", "auto"), method = "classic";
+        string mode = RequestString("detectMode", "auto"), method = "classic";
         Point2f[] quad = null;
         if (mode == "auto")
-            try { quad = ModelCorners(src, Path.Combine(S("modelsDirectory", ""), "models", "lc100.onnx")); method = "lc100"; }
+            try { quad = ModelCorners(src, Path.Combine(RequestString("modelsDirectory", ""), "models", "lc100.onnx")); method = "lc100"; }
             catch (Exception) { warnings.Add("智能四角定位模型未能加载，已改用传统边缘定位。"); }
         if (mode != "full")
         {
@@ -125,18 +125,18 @@ static partial class Program
         var q = corners.Select(p => new Point2f(p.X * src.Width, p.Y * src.Height)).ToArray();
         double w = (q[0].DistanceTo(q[1]) + q[3].DistanceTo(q[2])) / 2, h = (q[0].DistanceTo(q[3]) + q[1].DistanceTo(q[2])) / 2;
         double f = maxEdge > 0 ? Math.Min(1, maxEdge / Math.Max(w, h)) : 1;
-        int W = Math.Max(1, (int)Math.Round(w * f)), H = Math.Max(1, (int)Math.Round(h * f));
+        int outputWidth = Math.Max(1, (int)Math.Round(w * f)), outputHeight = Math.Max(1, (int)Math.Round(h * f));
         var result = new Mat();
-        Cv2.WarpPerspective(src, result, Cv2.GetPerspectiveTransform(q, new[] { new Point2f(0, 0), new Point2f(W, 0), new Point2f(W, H), new Point2f(0, H) }), new Size(W, H), f < 1 ? InterpolationFlags.Area : InterpolationFlags.Cubic, BorderTypes.Replicate);
+        Cv2.WarpPerspective(src, result, Cv2.GetPerspectiveTransform(q, new[] { new Point2f(0, 0), new Point2f(outputWidth, 0), new Point2f(outputWidth, outputHeight), new Point2f(0, outputHeight) }), new Size(outputWidth, outputHeight), f < 1 ? InterpolationFlags.Area : InterpolationFlags.Cubic, BorderTypes.Replicate);
         return result;
     }
 
     static Mat Enhance(Mat img)
     {
-        double s = Math.Max(0, Math.Min(100, N("strength", 60))) / 100, contrast = 1 + N("contrast", 0) / 100, brightness = N("brightness", 0) * 2.55;
-        string shadow = S("shadowMode", "local"), denoise = S("denoise", "light"), color = S("colorMode", "color");
+        double s = Math.Max(0, Math.Min(100, RequestNumber("strength", 60))) / 100, contrast = 1 + RequestNumber("contrast", 0) / 100, brightness = RequestNumber("brightness", 0) * 2.55;
+        string shadow = RequestString("shadowMode", "local"), denoise = RequestString("denoise", "light"), color = RequestString("colorMode", "color");
         if (s > 0 && shadow == "model")
-            try { img = ModelShadow(img, Path.Combine(S("shadowModelsDirectory", ""), "models", "shadow.onnx")); }
+            try { img = ModelShadow(img, Path.Combine(RequestString("shadowModelsDirectory", ""), "models", "shadow.onnx")); }
             catch (Exception) { warnings.Add("去阴影模型未能加载，已改用本地去阴影。"); shadow = "local"; }
         if (s > 0 && shadow == "local") img = LocalShadow(img);
         if (denoise == "light") Cv2.MedianBlur(img, img, 3);
@@ -193,7 +193,7 @@ static partial class Program
     {
         string ext = Path.GetExtension(path).ToLowerInvariant();
         bool jpeg = ext == ".jpg" || ext == ".jpeg";
-        Cv2.ImEncode(jpeg ? ".jpg" : ".png", img, out byte[] bytes, jpeg ? new[] { new ImageEncodingParam(ImwriteFlags.JpegQuality, (int)Math.Max(40, Math.Min(100, N("jpegQuality", 92)))) } : new ImageEncodingParam[0]);
+        Cv2.ImEncode(jpeg ? ".jpg" : ".png", img, out byte[] bytes, jpeg ? new[] { new ImageEncodingParam(ImwriteFlags.JpegQuality, (int)Math.Max(40, Math.Min(100, RequestNumber("jpegQuality", 92)))) } : new ImageEncodingParam[0]);
         try { File.WriteAllBytes(path, bytes); }
         catch (Exception) { throw new InvalidDataException("无法写入结果图片。"); }
     }
